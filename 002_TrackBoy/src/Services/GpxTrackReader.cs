@@ -41,9 +41,8 @@ internal static class GpxTrackReader
         var metadata = document.Descendants().FirstOrDefault(e => e.Name.LocalName == "metadata");
         var name = ChildValue(track, "name") ?? ChildValue(metadata, "name");
         var description = ChildValue(track, "desc") ?? ChildValue(metadata, "desc");
-        // Start time is taken from the first point only; if it has no time, the start time is null
-        // even when later points have times.
-        var startTime = points.Count == 0 ? (DateTimeOffset?)null : points[0].Time;
+        // Start time is the first time that any point has; null only when no point has one.
+        var startTime = points.Select(p => p.Time).FirstOrDefault(time => time is not null);
         var trackColor = ReadColor(track);
 
         // Waypoints are collected after all track points and do not affect the segment indexes.

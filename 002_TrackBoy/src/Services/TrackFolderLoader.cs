@@ -56,16 +56,16 @@ internal sealed class TrackFolderLoader
         // Projected once at load so map display need not reproject; the array order matches Points
         // index for index.
         var worldCoordinates = gpxData.Points
-            .Select(p => Mapsui.Projections.SphericalMercator.FromLonLat(p.Lon, p.Lat))
+            .Select(p => Mapsui.Projections.SphericalMercator.FromLonLat(p.Longitude, p.Latitude))
             .ToArray();
 
         var waypoints = gpxData.Waypoints.Select(w => new Waypoint
         {
-            Lat = w.Lat,
-            Lon = w.Lon,
-            Ele = w.Ele,
+            Lat = w.Latitude,
+            Lon = w.Longitude,
+            Ele = w.Elevation,
             Name = w.Name,
-            WorldCoordinate = Mapsui.Projections.SphericalMercator.FromLonLat(w.Lon, w.Lat)
+            WorldCoordinate = Mapsui.Projections.SphericalMercator.FromLonLat(w.Longitude, w.Latitude)
         }).ToArray();
 
         var notes = TrackNotesStore.Load(file);

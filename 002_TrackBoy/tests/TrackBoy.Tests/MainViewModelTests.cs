@@ -1,0 +1,129 @@
+using TrackBoy.Services;
+using TrackBoy.ViewModels;
+
+namespace TrackBoy.Tests;
+
+public class MainViewModelTests
+{
+    [Fact]
+    public async Task LoadTrackFolderListsTracksInFileNameOrderAndNamesUnreadableFiles()
+    {
+        string folder = TestFiles.NewFolder();
+        TestFiles.WriteGpx(folder, "b.gpx", TestFiles.SimpleTrack("Second", 47.1));
+        TestFiles.WriteGpx(folder, "a.gpx", TestFiles.SimpleTrack("First", 47.0));
+        TestFiles.WriteGpx(folder, "c.gpx", "<trk><name>Empty</name></trk>");
+        File.WriteAllText(Path.Combine(folder, "d.gpx"), "not xml");
+        var viewModel = new MainViewModel();
+
+        await viewModel.LoadTrackFolderAsync(folder);
+
+        Assert.Equal(["First", "Second"], viewModel.Tracks.Select(t => t.Name));
+        Assert.Equal(["First", "Second"], viewModel.VisibleTracks.Select(t => t.Name));
+        Assert.Equal("Skipped 1 unreadable file(s): d.gpx", viewModel.StatusMessage);
+        Assert.Equal(folder, AppSettingsStore.Load().LastTrackFolder);
+    }
+
+    [Fact]
+    public async Task LoadTrackFolderWithoutGpxFilesSaysSo()
+    {
+        var viewModel = new MainViewModel();
+
+        await viewModel.LoadTrackFolderAsync(TestFiles.NewFolder());
+
+        Assert.Equal("The folder contains no GPX files.", viewModel.StatusMessage);
+        Assert.Empty(viewModel.Tracks);
+    }
+
+    [Fact]
+    public async Task OpenTrackFileSelectsThatFilesTrack()
+    {
+        string folder = TestFiles.NewFolder();
+        TestFiles.WriteGpx(folder, "a.gpx", TestFiles.SimpleTrack("First", 47.0));
+        string path = TestFiles.WriteGpx(folder, "b.gpx", TestFiles.SimpleTrack("Second", 47.1));
+        var viewModel = new MainViewModel();
+
+        await viewModel.OpenTrackFileAsync(path);
+
+        Assert.Equal(2, viewModel.Tracks.Count);
+        Assert.Equal("Second", viewModel.SelectedTrack?.Name);
+    }
+
+    [Fact]
+    public async Task InitializeRestoresFolderSelectedTrackAndSwisstopo()
+    {
+        string folder = TestFiles.NewFolder();
+        TestFiles.WriteGpx(folder, "a.gpx", TestFiles.SimpleTrack("First", 47.0));
+        string path = TestFiles.WriteGpx(folder, "b.gpx", TestFiles.SimpleTrack("Second", 47.1));
+        var settings = AppSettingsStore.Load();
+        settings.LastTrackFolder = folder;
+        settings.SelectedTrackFilePath = path;
+        settings.SelectedBaseMap = "Swisstopo";
+        AppSettingsStore.Save(settings);
+        var viewModel = new MainViewModel();
+
+        await viewModel.InitializeAsync();
+
+        Assert.Equal(["First", "Second"], viewModel.Tracks.Select(t => t.Name));
+        Assert.Equal("Second", viewModel.SelectedTrack?.Name);
+        Assert.True(viewModel.IsSwisstopoSelected);
+        Assert.False(viewModel.IsOpenStreetMapSelected);
+    }
+
+    [Fact]
+    public async Task SearchTextFiltersVisibleTracksInTrackOrder()
+    {
+        string folder = TestFiles.NewFolder();
+        TestFiles.WriteGpx(folder, "a.gpx", TestFiles.SimpleTrack("Lake loop", 47.0));
+        TestFiles.WriteGpx(folder, "b.gpx", TestFiles.SimpleTrack("Ridge", 47.1));
+        TestFiles.WriteGpx(folder, "c.gpx", TestFiles.SimpleTrack("Summit", 47.2, "by the lakeside"));
+        var viewModel = new MainViewModel();
+        await viewModel.LoadTrackFolderAsync(folder);
+
+        viewModel.SearchText = "LAKE";
+        Assert.Equal(["Lake loop", "Summit"], viewModel.VisibleTracks.Select(t => t.Name));
+
+        viewModel.SearchText = "";
+        Assert.Equal(["Lake loop", "Ridge", "Summit"], viewModel.VisibleTracks.Select(t => t.Name));
+    }
+
+    [Fact]
+    public async Task DeselectLeavesFocusModeFirstThenClearsSelection()
+    {
+        string folder = TestFiles.NewFolder();
+        TestFiles.WriteGpx(folder, "a.gpx", TestFiles.SimpleTrack("First", 47.0));
+        var viewModel = new MainViewModel();
+        await viewModel.LoadTrackFolderAsync(folder);
+        viewModel.SelectedTrack = viewModel.Tracks[0];
+        viewModel.ToggleFocusModeCommand.Execute(null);
+
+        viewModel.DeselectCommand.Execute(null);
+        Assert.False(viewModel.IsFocusModeActive);
+        Assert.NotNull(viewModel.SelectedTrack);
+
+        viewModel.DeselectCommand.Execute(null);
+        Assert.Null(viewModel.SelectedTrack);
+    }
+
+    [Fact]
+    public async Task AddedSegmentIsSavedBesideTheFileAndRemovedAgain()
+    {
+        string folder = TestFiles.NewFolder();
+        string path = TestFiles.WriteGpx(folder, "a.gpx", TestFiles.SimpleTrack("First", 47.0));
+        var viewModel = new MainViewModel();
+        await viewModel.LoadTrackFolderAsync(folder);
+
+        var segment = viewModel.Tracks[0].AddSegment(0, 1);
+        Assert.True(File.Exists(path + ".notes.json"));
+        var reloaded = new MainViewModel();
+        await reloaded.LoadTrackFolderAsync(folder);
+        var reloadedSegment = Assert.Single(reloaded.Tracks[0].Segments);
+        Assert.Equal((0, 1), (reloadedSegment.StartIndex, reloadedSegment.EndIndex));
+        Assert.Same(reloaded.Tracks[0].Track, reloadedSegment.Segment.OwnerTrack);
+        Assert.Same(reloaded.Tracks[0], reloadedSegment.Owner);
+
+        viewModel.Tracks[0].RemoveSegment(segment);
+        Assert.Empty(viewModel.Tracks[0].Segments);
+        await reloaded.LoadTrackFolderAsync(folder);
+        Assert.Empty(reloaded.Tracks[0].Segments);
+    }
+}
