@@ -83,7 +83,7 @@ internal sealed partial class MainViewModel : ObservableObject
     /// </summary>
     public Func<bool>? SegmentPickEscapeRequested { get; set; }
     public event Action<TrackSegmentViewModel?>? SegmentHoverRequested;
-    public event Action<(double Distance, double Elevation)?>? ElevationProfileHoverRequested;
+    public event Action<(double X, double Y)?>? ElevationProfileHoverRequested;
     public event Action<MapSearchResult>? MapSearchResultChosen;
 
     /// <summary>
@@ -128,7 +128,7 @@ internal sealed partial class MainViewModel : ObservableObject
         SegmentHoverRequested?.Invoke(segment);
     }
 
-    public void HoverElevationProfilePoint((double Distance, double Elevation)? worldPosition)
+    public void HoverElevationProfilePoint((double X, double Y)? worldPosition)
     {
         ElevationProfileHoverRequested?.Invoke(worldPosition);
     }

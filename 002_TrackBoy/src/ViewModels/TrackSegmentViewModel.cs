@@ -19,6 +19,21 @@ internal sealed partial class TrackSegmentViewModel(TrackViewModel owner, TrackS
     public bool IsPoint => StartIndex == EndIndex;
 
     /// <summary>
+    /// The note on the segment; every edit is saved.
+    /// </summary>
+    public string NoteText
+    {
+        get => Segment.Text;
+        set
+        {
+            Segment.Text = value;
+            Owner.SaveNotes();
+            OnPropertyChanged();
+            OnPropertyChanged(nameof(Header));
+        }
+    }
+
+    /// <summary>
     /// The menu text: the note's text, or the point range when the note has none.
     /// </summary>
     public string Header => string.IsNullOrWhiteSpace(Segment.Text)

@@ -15,13 +15,15 @@ internal sealed partial class TrackViewModel : ObservableObject
     /// </summary>
     private readonly int index;
 
+    private TrackStatistics? statistics;
+
     public TrackViewModel(Track track, int index)
     {
         Track = track;
         this.index = index;
         Segments = new ObservableCollection<TrackSegmentViewModel>(
             track.Notes.Segments.Select(segment => new TrackSegmentViewModel(this, segment)));
-        Waypoints = track.Waypoints.Select(waypoint => new WaypointViewModel(this, waypoint)).ToList();
+        Waypoints = track.Waypoints.Select((waypoint, i) => new WaypointViewModel(this, waypoint, i)).ToList();
     }
 
     public Track Track { get; }
@@ -35,6 +37,26 @@ internal sealed partial class TrackViewModel : ObservableObject
 
     public IReadOnlyList<WaypointViewModel> Waypoints { get; }
 
+    /// <summary>
+    /// The statistics of the track, calculated on first use.
+    /// </summary>
+    public TrackStatistics Statistics =>
+        statistics ??= TrackStatisticsCalculator.Calculate(Track.Points, Track.WorldCoordinates, Track.BreakIndices);
+
+    /// <summary>
+    /// The note on the whole track; every edit is saved.
+    /// </summary>
+    public string NotesText
+    {
+        get => Track.Notes.Text;
+        set
+        {
+            Track.Notes.Text = value;
+            SaveNotes();
+            OnPropertyChanged();
+        }
+    }
+
     public bool Matches(string searchText) =>
         TrackSearch.Matches(searchText, Track.Name, Track.Description, Track.Notes.Text);
 
@@ -47,7 +69,7 @@ internal sealed partial class TrackViewModel : ObservableObject
         Track.Notes.Segments.Add(note);
         var segment = new TrackSegmentViewModel(this, note);
         Segments.Add(segment);
-        TrackNotesStore.Save(Track.FilePath, Track.Notes);
+        SaveNotes();
         return segment;
     }
 
@@ -55,6 +77,11 @@ internal sealed partial class TrackViewModel : ObservableObject
     {
         Track.Notes.Segments.Remove(segment.Segment);
         Segments.Remove(segment);
-        TrackNotesStore.Save(Track.FilePath, Track.Notes);
+        SaveNotes();
     }
+
+    /// <summary>
+    /// Writes the notes of the track, its segments and its waypoints beside its file.
+    /// </summary>
+    public void SaveNotes() => TrackNotesStore.Save(Track.FilePath, Track.Notes);
 }

@@ -126,4 +126,48 @@ public class MainViewModelTests
         await reloaded.LoadTrackFolderAsync(folder);
         Assert.Empty(reloaded.Tracks[0].Segments);
     }
+
+    [Fact]
+    public async Task NoteEditsAreSavedAndReadBack()
+    {
+        string folder = TestFiles.NewFolder();
+        TestFiles.WriteGpx(folder, "a.gpx",
+            """<wpt lat="47" lon="8"><name>Hut</name></wpt><wpt lat="47.1" lon="8"/>""" + TestFiles.SimpleTrack("First", 47.0));
+        var viewModel = new MainViewModel();
+        await viewModel.LoadTrackFolderAsync(folder);
+        var track = viewModel.Tracks[0];
+
+        track.NotesText = "Windy";
+        track.AddSegment(0, 1).NoteText = "Steep part";
+        track.Waypoints[1].NoteText = "Spring";
+
+        var reloaded = new MainViewModel();
+        await reloaded.LoadTrackFolderAsync(folder);
+        var reloadedTrack = reloaded.Tracks[0];
+        Assert.Equal("Windy", reloadedTrack.NotesText);
+        Assert.Equal("Steep part", Assert.Single(reloadedTrack.Segments).Header);
+        Assert.Equal(["", "Spring"], reloadedTrack.Waypoints.Select(w => w.NoteText));
+        Assert.Equal(["Hut", "47.10000, 8.00000"], reloadedTrack.Waypoints.Select(w => w.Header));
+    }
+
+    [Fact]
+    public async Task SelectedTrackHasItsStatistics()
+    {
+        string folder = TestFiles.NewFolder();
+        TestFiles.WriteGpx(folder, "a.gpx", """
+            <trk><trkseg>
+              <trkpt lat="47" lon="8"><ele>400</ele><time>2024-05-01T08:00:00Z</time></trkpt>
+              <trkpt lat="47.001" lon="8"><ele>430</ele><time>2024-05-01T08:01:00Z</time></trkpt>
+            </trkseg></trk>
+            """);
+        var viewModel = new MainViewModel();
+        await viewModel.LoadTrackFolderAsync(folder);
+
+        viewModel.SelectedTrack = viewModel.Tracks[0];
+        var statistics = viewModel.SelectedTrack.Statistics;
+
+        Assert.Equal(0.111, statistics.DistanceKm, 3);
+        Assert.Equal((400, 430), (statistics.MinElevationM, statistics.MaxElevationM));
+        Assert.Equal(TimeSpan.FromMinutes(1), statistics.MovingTime);
+    }
 }
