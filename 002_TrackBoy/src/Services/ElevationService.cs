@@ -67,7 +67,7 @@ internal static class ElevationService
     {
         // The height service takes LV95 metres, not degrees, hence sr=2056.
         var (easting, northing) = ToLV95(lat, lon);
-        var url = "https://api3.geo.admin.ch/rest/services/height" +
+        var url = ServiceHost.Or("https://api3.geo.admin.ch") + "/rest/services/height" +
                   $"?easting={ToInvariantString(easting)}&northing={ToInvariantString(northing)}&sr=2056";
 
         using var response = await httpClient.GetAsync(url, cancellationToken);
@@ -114,7 +114,7 @@ internal static class ElevationService
     {
         // Invariant formatting keeps the decimal point a dot in the query string under any system
         // culture.
-        var url = $"https://api.open-meteo.com/v1/elevation?latitude={ToInvariantString(lat)}&longitude={ToInvariantString(lon)}";
+        var url = $"{ServiceHost.Or("https://api.open-meteo.com")}/v1/elevation?latitude={ToInvariantString(lat)}&longitude={ToInvariantString(lon)}";
 
         using var response = await httpClient.GetAsync(url, cancellationToken);
         if (!response.IsSuccessStatusCode) return null;

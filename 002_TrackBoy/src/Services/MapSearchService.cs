@@ -23,7 +23,7 @@ internal static class MapSearchService
             // The query is escaped so spaces, & and # cannot break the URL. Names are requested in
             // German.
             string url =
-                $"https://nominatim.openstreetmap.org/search?q={Uri.EscapeDataString(query)}&format=jsonv2&limit={MaxResults}" +
+                $"{ServiceHost.Or("https://nominatim.openstreetmap.org")}/search?q={Uri.EscapeDataString(query)}&format=jsonv2&limit={MaxResults}" +
                 "&accept-language=de";
 
             using HttpResponseMessage response = await httpClient.GetAsync(url, cancellationToken);
