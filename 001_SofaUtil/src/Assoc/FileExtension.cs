@@ -3,14 +3,15 @@ namespace Sofa.Util.Assoc;
 public class FileExtension(string extension)
 {
     /// <summary>
-    /// Extension of the empty instance is "." since the constructor adds the dot.
+    /// Extension of the empty instance is the empty string.
     /// </summary>
     public static readonly FileExtension Empty = new FileExtensionEmpty();
 
     /// <summary>
-    /// Adds a leading dot when missing, so "txt" and ".txt" give the same value.
+    /// Adds a leading dot when missing, so "txt" and ".txt" give the same value; an empty string
+    /// stays empty.
     /// </summary>
-    public string Extension { get; } = extension.StartsWith('.') ? extension : "."+extension;
+    public string Extension { get; } = extension.Length == 0 || extension.StartsWith('.') ? extension : "."+extension;
     public override string ToString() => Extension;
 }
 
