@@ -170,4 +170,25 @@ public class MainViewModelTests
         Assert.Equal((400, 430), (statistics.MinElevationM, statistics.MaxElevationM));
         Assert.Equal(TimeSpan.FromMinutes(1), statistics.MovingTime);
     }
+
+    [Fact]
+    public async Task TrackCommandsNeedASelectionAndViewChoicesApply()
+    {
+        string folder = TestFiles.NewFolder();
+        TestFiles.WriteGpx(folder, "a.gpx", TestFiles.SimpleTrack("First", 47.0));
+        var viewModel = new MainViewModel();
+        await viewModel.LoadTrackFolderAsync(folder);
+        Assert.False(viewModel.ToggleSelectedTrackVisibilityCommand.CanExecute(null));
+        Assert.False(viewModel.ZoomToSelectedTrackCommand.CanExecute(null));
+
+        viewModel.SelectedTrack = viewModel.Tracks[0];
+        viewModel.ToggleSelectedTrackVisibilityCommand.Execute(null);
+        viewModel.SetTrackTransparency50Command.Execute(null);
+        viewModel.SelectSwisstopoCommand.Execute(null);
+
+        Assert.False(viewModel.Tracks[0].IsVisible);
+        Assert.Equal((false, true, false), (viewModel.IsTrackTransparency100, viewModel.IsTrackTransparency50, viewModel.IsTrackTransparency25));
+        Assert.Equal((false, true), (viewModel.IsOpenStreetMapSelected, viewModel.IsSwisstopoSelected));
+        Assert.Equal("Swisstopo", AppSettingsStore.Load().SelectedBaseMap);
+    }
 }
