@@ -56,8 +56,8 @@ public static class FileAssociation
         // 2) Read HKCU\...\FileExts\.ext\UserChoice (ProgId + Hash)
         try
         {
-            // Uses the extension's ToString, which always has a leading dot, so the key is
-            // FileExts\.ext\UserChoice.
+            // Uses the extension's ToString, which has a leading dot for any non-empty extension, so
+            // the key is FileExts\.ext\UserChoice.
             string keyPath = $@"Software\Microsoft\Windows\CurrentVersion\Explorer\FileExts\{extension}\UserChoice";
             using var uk = Registry.CurrentUser.OpenSubKey(keyPath);
             if (uk is not null)
