@@ -1,3 +1,4 @@
+// Part of the local stand-in for the place search and elevation web services (see Program.cs).
 using System.Globalization;
 
 /// <summary>
