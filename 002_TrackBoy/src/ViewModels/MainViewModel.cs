@@ -334,15 +334,18 @@ internal sealed partial class MainViewModel : ObservableObject
             await LoadTrackFolderAsync(folderPath);
         }
 
-        // Cleared even when the folder was missing, so a later load never selects a stale path.
-        pendingSelectedTrackFilePath = null;
+        // Cleared even when the folder was missing, so a later load never selects a stale path, but
+        // not when a file opened meanwhile has set its own path.
+        if (pendingSelectedTrackFilePath == settings.SelectedTrackFilePath)
+            pendingSelectedTrackFilePath = null;
     }
 
     public async Task OpenTrackFileAsync(string filePath)
     {
         pendingSelectedTrackFilePath = filePath;
         await LoadTrackFolderAsync(Path.GetDirectoryName(filePath)!);
-        pendingSelectedTrackFilePath = null;
+        if (pendingSelectedTrackFilePath == filePath)
+            pendingSelectedTrackFilePath = null;
     }
 
     /// <summary>
@@ -362,7 +365,7 @@ internal sealed partial class MainViewModel : ObservableObject
         }
 
         // The previous load is cancelled before the collections are cleared, so its loop ends with
-        // OperationCanceledException and returns.
+        // OperationCanceledException and returns, also where its next result is already queued.
         loadCancellation?.Cancel();
         var cancellation = new CancellationTokenSource();
         loadCancellation = cancellation;
@@ -370,12 +373,14 @@ internal sealed partial class MainViewModel : ObservableObject
         Tracks.Clear();
         VisibleTracks.Clear();
         SelectedTrack = null;
+        StatusMessage = "";
         var unreadableFiles = new List<string>();
 
         try
         {
             await foreach (var result in trackFolderLoader.LoadAsync(folderPath, cancellation.Token))
             {
+                cancellation.Token.ThrowIfCancellationRequested();
                 if (result.Track is not null)
                 {
                     // Tracks.Count before Add gives the zero-based load position.

@@ -692,6 +692,8 @@ internal sealed partial class MapPresenter
         pendingElevationLat = lat;
         pendingElevationLon = lon;
         elevationQueryTimer.Stop();
+        // A request still in flight is for the old position; cancelled so it cannot overwrite this.
+        elevationCancellation?.Cancel();
         // Restarting on every move delays the lookup until the mouse has rested for the whole
         // debounce interval.
         elevationQueryTimer.Start();
@@ -727,9 +729,10 @@ internal sealed partial class MapPresenter
 
         hoverTrackCandidates.Clear();
         // Candidates are sorted nearest first, so index 0 is the hovered item. The full list is
-        // kept for the tap handler's disambiguation menus.
+        // kept for the tap handler's disambiguation menus. Only tracks whose layers are drawn count,
+        // so hidden tracks and, in focus mode, all but the selected one are skipped.
         hoverTrackCandidates.AddRange(trackLayers.Keys
-            .Where(t => t.IsVisible)
+            .Where(t => trackLayers[t].Line.Enabled)
             .Select(t => (Track: t, Distance: MapGeometry.DistanceToPolyline(t.Track.WorldCoordinates, t.Track.BreakIndices, x, y)))
             .Where(m => m.Distance <= toleranceWorld)
             .OrderBy(m => m.Distance)
@@ -738,7 +741,7 @@ internal sealed partial class MapPresenter
 
         hoverSegmentCandidates.Clear();
         hoverSegmentCandidates.AddRange(trackLayers.Keys
-            .Where(t => t.IsVisible)
+            .Where(t => trackLayers[t].Line.Enabled)
             .SelectMany(t => t.Segments)
             .Select(s => (Segment: s, Distance: MapGeometry.DistanceToTrackSegment(s.Segment, x, y)))
             .Where(m => m.Distance <= toleranceWorld)
@@ -748,7 +751,7 @@ internal sealed partial class MapPresenter
 
         hoverWaypointCandidates.Clear();
         hoverWaypointCandidates.AddRange(trackLayers.Keys
-            .Where(t => t.IsVisible)
+            .Where(t => trackLayers[t].Line.Enabled)
             .SelectMany(t => t.Waypoints)
             .Select(w => (Waypoint: w, Distance: MapGeometry.DistanceToPoint(w.Waypoint.WorldCoordinate, x, y)))
             .Where(m => m.Distance <= toleranceWorld)

@@ -35,6 +35,35 @@ public class MainViewModelTests
     }
 
     [Fact]
+    public void NewFolderLoadDropsTheTrackASupersededLoadHasQueued()
+    {
+        string oldFolder = TestFiles.NewFolder();
+        string newFolder = TestFiles.NewFolder();
+        // Enough points that the old file is still parsing when the old load awaits it.
+        string points = string.Concat(Enumerable.Repeat("""<trkpt lat="47" lon="8"/>""", 50_000));
+        TestFiles.WriteGpx(oldFolder, "a.gpx", $"<trk><name>Old</name><trkseg>{points}</trkseg></trk>");
+        TestFiles.WriteGpx(newFolder, "a.gpx", TestFiles.SimpleTrack("New", 47.0));
+        var viewModel = new MainViewModel();
+        var dispatcher = new QueuedSynchronizationContext();
+        var previous = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(dispatcher);
+        try
+        {
+            var oldLoad = viewModel.LoadTrackFolderAsync(oldFolder);
+            Assert.True(SpinWait.SpinUntil(() => dispatcher.Count > 0, TimeSpan.FromSeconds(10)));
+
+            var newLoad = viewModel.LoadTrackFolderAsync(newFolder);
+            dispatcher.RunUntil(Task.WhenAll(oldLoad, newLoad));
+        }
+        finally
+        {
+            SynchronizationContext.SetSynchronizationContext(previous);
+        }
+
+        Assert.Equal(["New"], viewModel.Tracks.Select(t => t.Name));
+    }
+
+    [Fact]
     public async Task OpenTrackFileSelectsThatFilesTrack()
     {
         string folder = TestFiles.NewFolder();
@@ -190,5 +219,30 @@ public class MainViewModelTests
         Assert.Equal((false, true, false), (viewModel.IsTrackTransparency100, viewModel.IsTrackTransparency50, viewModel.IsTrackTransparency25));
         Assert.Equal((false, true), (viewModel.IsOpenStreetMapSelected, viewModel.IsSwisstopoSelected));
         Assert.Equal("Swisstopo", AppSettingsStore.Load().SelectedBaseMap);
+    }
+}
+
+/// <summary>
+/// A single-threaded context like the window's dispatcher: posted continuations wait in a queue
+/// until the test runs them.
+/// </summary>
+internal sealed class QueuedSynchronizationContext : SynchronizationContext
+{
+    private readonly System.Collections.Concurrent.BlockingCollection<(SendOrPostCallback Callback, object? State)> queue = new();
+
+    public int Count => queue.Count;
+
+    public override void Post(SendOrPostCallback d, object? state) => queue.Add((d, state));
+
+    /// <summary>
+    /// Runs queued continuations, in order, until the task has completed.
+    /// </summary>
+    public void RunUntil(Task task)
+    {
+        while (!task.IsCompleted)
+        {
+            Assert.True(queue.TryTake(out var item, TimeSpan.FromSeconds(10)));
+            item.Callback(item.State);
+        }
     }
 }
