@@ -20,7 +20,11 @@ public class SingleInstanceServer
     public void Start(Func<string[], Task> onArgumentsAsync, CancellationToken token = default)
     {
         CancellationTokenSource linked = CancellationTokenSource.CreateLinkedTokenSource(cts.Token, token);
-        _ = Task.Run(() => RunServerAsync(onArgumentsAsync, linked.Token),CancellationToken.None);
+        _ = Task.Run(async () =>
+        {
+            // Disposed when the loop ends, so its registration on the caller's token goes too.
+            using (linked) await RunServerAsync(onArgumentsAsync, linked.Token);
+        },CancellationToken.None);
     }
 
     public void Stop() => cts.Cancel();

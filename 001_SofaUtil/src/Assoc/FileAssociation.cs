@@ -121,9 +121,9 @@ public static class FileAssociation
         uint hr = AssocQueryString(AssocF.None, what, extension, null, buf, ref len);
         if (hr == 0u) return buf.ToString();
 
-        // 122 means the buffer was too small; len now holds the required length, so one retry with
-        // that size.
-        if (hr == 122u) // ERROR_INSUFFICIENT_BUFFER
+        // The result is an HRESULT: E_POINTER or HRESULT_FROM_WIN32(ERROR_INSUFFICIENT_BUFFER) means
+        // the buffer was too small; len now holds the required length, so one retry with that size.
+        if (hr == 0x80004003u || hr == 0x8007007Au)
         {
             buf = new StringBuilder((int)len);
             hr = AssocQueryString(AssocF.None, what, extension, null, buf, ref len);
@@ -178,7 +178,7 @@ public static class FileAssociation
         using (RegistryKey? key = Registry.CurrentUser.CreateSubKey($@"Software\Classes\{progId}\shell\open\command"))
         {
             // Quoting both path and %1 keeps paths with spaces as single arguments.
-            key.SetValue("", $"\"{executableFile}\" \"%1\"");
+            key.SetValue("", $"\"{executableFile.FullName}\" \"%1\"");
         }
         // Create HKCU\Software\Classes\.ext
         using (RegistryKey? key = Registry.CurrentUser.CreateSubKey($@"Software\Classes\{extension}"))
