@@ -47,7 +47,6 @@ public class SingleInstanceServer
                 // Callback exceptions land in the catch-all and the loop continues; only
                 // cancellation ends it.
                 await onArgumentsAsync(args.ToArray());
-                line = null;
             }
             catch (OperationCanceledException) { break; }
             catch { /* ignore */ }

@@ -42,10 +42,10 @@ public static class FileAssociation
 
         try
         {
-            string? flun = TryAssocQueryString(AssocStr.FriendlyAppName, extension.Extension);
-            if (!string.IsNullOrEmpty(flun))
+            string? friendlyName = TryAssocQueryString(AssocStr.FriendlyAppName, extension.Extension);
+            if (!string.IsNullOrEmpty(friendlyName))
             {
-                info = info with { FriendlyName = flun };
+                info = info with { FriendlyName = friendlyName };
             }
         }
         catch
