@@ -26,13 +26,10 @@ internal sealed class TrackFolderLoader
             // Checked once per result, so cancellation is noticed between files even when tasks
             // have already finished.
             cancellationToken.ThrowIfCancellationRequested();
-            var result = default(TrackLoadResult);
             // A null result means the file had no points and is skipped; any exception from the
             // task itself would surface here.
-            if (await task is { } value)
-                result = value;
-            else continue;
-            yield return result;
+            if (await task is { } result)
+                yield return result;
         }
     }
 

@@ -92,7 +92,7 @@ internal static class TrackStatisticsCalculator
         double? noiseWidthMeters = EstimateElevationNoiseMeters(smoothedElevations, breaks);
         // The deadband is three times the noise, clamped to 1–20 m. A noise of 1.21 m gives 3.63
         // m, 0.2 m gives 1 m, and 10 m gives 20 m.
-        double avKept = noiseWidthMeters is double w
+        double deadbandMeters = noiseWidthMeters is double w
             ? Math.Clamp(w * ElevationDeadbandSigmaMultiplier, MinElevationDeadbandMeters, MaxElevationDeadbandMeters)
             : MinElevationDeadbandMeters;
 
@@ -133,12 +133,12 @@ internal static class TrackStatisticsCalculator
             // The reference moves only when the change reaches the deadband. A slow climb
             // therefore builds up against a fixed reference, while wobbles smaller than the
             // deadband are never counted.
-            if (diff >= avKept)
+            if (diff >= deadbandMeters)
             {
                 totalAscentMeters += diff;
                 reference = v;
             }
-            else if (diff <= -avKept)
+            else if (diff <= -deadbandMeters)
             {
                 totalDescentMeters += -diff;
                 reference = v;

@@ -1054,7 +1054,7 @@ internal sealed partial class MapPresenter
                 {
                     SymbolType = SymbolType.Ellipse,
                     Fill = new Brush(MarkerAccentColor),
-                    Outline = new Pen(Color.White, SimplifyToleranceScreenPixels),
+                    Outline = new Pen(Color.White, 1.5),
                     SymbolScale = 0.12,
                 },
             ],
